@@ -1,0 +1,10 @@
+namespace ZenteVel.RevitPlugin.Prf
+{
+    /// <summary>
+    /// Uses the PrfString display rule.
+    /// </summary>
+    class PrfSpatialElement : PrfString
+    {
+        public PrfSpatialElement(){}
+    }
+}

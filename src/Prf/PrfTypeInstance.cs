@@ -1,0 +1,11 @@
+namespace ZenteVel.RevitPlugin.Prf
+{
+    /// <summary>
+    /// Uses the PrfString display rule.
+    /// </summary>
+    class PrfTypeInstance : PrfString
+    {
+        public PrfTypeInstance() { }
+
+    }
+}
