@@ -109,4 +109,16 @@ namespace ZenteVel.RevitPlugin
         BySharedCoordinates
     }
 
+    internal static class ExtensionMethods
+    {
+        /// <summary>
+        /// The member's [Description] text, or its name when it has none.
+        /// </summary>
+        public static string GetDescription(this System.Enum value)
+        {
+            System.Reflection.FieldInfo field = value.GetType().GetField(value.ToString());
+            DescriptionAttribute attribute = field == null ? null : (DescriptionAttribute)System.Attribute.GetCustomAttribute(field, typeof(DescriptionAttribute));
+            return attribute == null ? value.ToString() : attribute.Description;
+        }
+    }
 }

@@ -5,7 +5,6 @@ using System.Text;
 using Autodesk.Revit.DB;
 using ZenteVel.RevitPlugin.Prf;
 using System.IO;
-using ZenteVelPrf.PrfInterop;
 
 namespace ZenteVel.RevitPlugin
 {

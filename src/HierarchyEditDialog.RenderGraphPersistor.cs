@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using ZenteVel.RevitPlugin.Prf;
-using ZenteVelPrf.PrfInterop;
 
 namespace ZenteVel.RevitPlugin
 {

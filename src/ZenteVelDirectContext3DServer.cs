@@ -3,7 +3,6 @@ using Autodesk.Revit.DB.DirectContext3D;
 using Autodesk.Revit.DB.ExternalService;
 using System;
 using System.Collections.Generic;
-using ManagedSceneGraph;
 
 namespace ZenteVel.RevitPlugin
 {

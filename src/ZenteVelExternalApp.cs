@@ -9,7 +9,7 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.DB.ExternalService;
-using Autodesk.Revit.DB.ExternalService.ExternalServices;
+using static Autodesk.Revit.DB.ExternalService.ExternalServices;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
@@ -822,8 +822,8 @@ namespace ZenteVel.RevitPlugin
                 string message;
                 switch (renderGraph.SerialisationError)
                 {
-                    case ZenteVel.RevitPlugin.Prf.RevitPluginSerialisation.SerialisationErrorEnum.SError_NewerFileTooOld:
-                    case ZenteVel.RevitPlugin.Prf.RevitPluginSerialisation.SerialisationErrorEnum.SError_NewerFileTypeOlderPlugin:
+                    case ZenteVel.RevitPlugin.Prf.RevitPluginSerialisation.SerialisationErrorEnum.SError_FileVersion:
+                    case ZenteVel.RevitPlugin.Prf.RevitPluginSerialisation.SerialisationErrorEnum.SError_FormatVersion:
                         message = "The file cannot be opened because it's version " + renderGraph.FileVersion + " has a newer file format than that supported by the sofware version " + renderGraph.SoftwareVersion + ": \"" + filePath + "\"";
                         break;
                     default:
@@ -930,7 +930,7 @@ namespace ZenteVel.RevitPlugin
                 {
                     // Only models using shared coordinates contribute. If none do, both bounds
                     // stay null and are passed on as null.
-                    if (coordinationModel.Positioning != PointCloudPositioningEnum.SharedCoordinates)
+                    if (coordinationModel.Positioning != PositioningEnum.BySharedCoordinates)
                         continue;
                     string filePath = coordinationModel.FilePath;
                     IRenderGraph renderGraph = null;

@@ -24,7 +24,7 @@ namespace ZenteVel.RevitPlugin.Prf
         /// <summary>
         /// The root raises the visibility event itself instead of passing it further up.
         /// </summary>
-        protected override void PropergateNodeVisibilityChange(RenderGraphNode.NodeVisibilityChangedEventArgs args)
+        protected override void PropergateNodeVisibilityChange(NodeVisibilityChangedEventArgs args)
         {
             OnNodeVisibilityChanged(args);
         }

@@ -737,8 +737,8 @@ namespace ZenteVel.RevitPlugin.Prf
 
             // 140000 vertices with a maximum of 65535 per block give two full blocks and a block
             // of 8930.
-            long recordCount = (long)count / VertexBufferBlockPositionNormal.MAX_VERTEX;  // array element count / 65535
-            long remaining = (long)count % VertexBufferBlockPositionNormal.MAX_VERTEX;
+            long recordCount = (long)count / VertexBufferBlock.SPLIT_SIZE;  // array element count / 65535
+            long remaining = (long)count % VertexBufferBlock.SPLIT_SIZE;
 
             if (remaining > 0)
             {
@@ -749,7 +749,7 @@ namespace ZenteVel.RevitPlugin.Prf
 
             for (int i = 0; i < recordCount; i++)
             {
-                long vcount = (remaining > 0 && i == recordCount - 1) ? remaining : VertexBufferBlockPositionNormal.MAX_VERTEX;
+                long vcount = (remaining > 0 && i == recordCount - 1) ? remaining : VertexBufferBlock.SPLIT_SIZE;
                 long sizeInBytes = vcount * FLOAT_SIZE * VERTEX_SIZE_IN_FLOATS * 2;   // Position & Normal
                 byte[] btemp = reader.ReadBytes((int)sizeInBytes);
 
@@ -757,7 +757,7 @@ namespace ZenteVel.RevitPlugin.Prf
 
                 // Full blocks share one index buffer; the shorter final block gets its own sized
                 // to its vertex count.
-                if (vcount == VertexBufferBlockPositionNormal.MAX_VERTEX)
+                if (vcount == VertexBufferBlock.SPLIT_SIZE)
                 {
                     vertexBlock = new VertexBufferBlockPositionNormal(vcount, null, SharedIndexBufferProvider.Instance);
                 }
@@ -787,8 +787,8 @@ namespace ZenteVel.RevitPlugin.Prf
             }
 
             // Same split as the position-normal case, at 12 bytes per vertex.
-            long recordCount = (long)count / VertexBufferBlockPosition.MAX_VERTEX;  // array element count / 65535
-            long remaining = (long)count % VertexBufferBlockPosition.MAX_VERTEX;
+            long recordCount = (long)count / VertexBufferBlock.SPLIT_SIZE;  // array element count / 65535
+            long remaining = (long)count % VertexBufferBlock.SPLIT_SIZE;
 
             if (remaining > 0)
             {
@@ -798,13 +798,13 @@ namespace ZenteVel.RevitPlugin.Prf
             var blocks = new List<IVertexBufferBlock>();
             for (int i = 0; i < recordCount; i++)
             {
-                long vcount = remaining > 0 && i == recordCount - 1 ? remaining : VertexBufferBlockPosition.MAX_VERTEX;
+                long vcount = remaining > 0 && i == recordCount - 1 ? remaining : VertexBufferBlock.SPLIT_SIZE;
                 long sizeInBytes = vcount * FLOAT_SIZE * VERTEX_SIZE_IN_FLOATS;
                 byte[] byteArray = reader.ReadBytes((int)sizeInBytes);
 
                 VertexBufferBlockPosition vertexBlock;
 
-                if (vcount == VertexBufferBlockPosition.MAX_VERTEX)
+                if (vcount == VertexBufferBlock.SPLIT_SIZE)
                 {
                     vertexBlock = new VertexBufferBlockPosition(vcount, null, SharedIndexBufferProvider.Instance);
                 }

@@ -1,5 +1,3 @@
-using ZenteVel.Pvg;
-
 namespace ZenteVel.RevitPlugin.Pvg
 { 
         /// <summary>
