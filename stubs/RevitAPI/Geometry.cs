@@ -26,7 +26,9 @@ namespace Autodesk.Revit.DB
         public static XYZ operator *(XYZ a, double s) => new XYZ(a.X * s, a.Y * s, a.Z * s);
         public static XYZ operator /(XYZ a, double s) => new XYZ(a.X / s, a.Y / s, a.Z / s);
 
-        public bool IsAlmostEqualTo(XYZ other) => Math.Abs(X - other.X) < 1e-9 && Math.Abs(Y - other.Y) < 1e-9 && Math.Abs(Z - other.Z) < 1e-9;
+        public bool IsAlmostEqualTo(XYZ other) => IsAlmostEqualTo(other, 1e-9);
+
+        public bool IsAlmostEqualTo(XYZ other, double tolerance) => Math.Abs(X - other.X) <= tolerance && Math.Abs(Y - other.Y) <= tolerance && Math.Abs(Z - other.Z) <= tolerance;
 
         public override string ToString() => "(" + X + ", " + Y + ", " + Z + ")";
     }
