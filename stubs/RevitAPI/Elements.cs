@@ -487,6 +487,8 @@ namespace Autodesk.Revit.DB
             {
                 OwnerFamily = new Family(this);
                 OwnerFamily.Id = new ElementId(0L);
+                // The stand-in can't read a template, so every family starts as a Generic Model.
+                OwnerFamily.CategoryId = new ElementId(BuiltInCategory.OST_GenericModel);
             }
             Create = new Creation.Document(this);
         }
