@@ -122,13 +122,10 @@ namespace Autodesk.Revit.DB.DirectContext3D
     {
         public EffectInstance(VertexFormatBits bits) { }
 
-        public Color Color { get; private set; }
-        public Color EmissiveColor { get; private set; }
-
-        public void SetColor(Color color) => Color = color;
+        public void SetColor(Color color) { }
         public void SetAmbientColor(Color color) { }
         public void SetDiffuseColor(Color color) { }
-        public void SetEmissiveColor(Color color) => EmissiveColor = color;
+        public void SetEmissiveColor(Color color) { }
     }
 
     public class VertexPosition
@@ -203,7 +200,6 @@ namespace Autodesk.Revit.DB.DirectContext3D
         }
 
         internal int ElementCount { get; }
-        public bool IsValid() => m_Memory != IntPtr.Zero;
 
         public void Map(int size)
         {
@@ -331,20 +327,18 @@ namespace Autodesk.Revit.DB.DirectContext3D
     }
 
     /// <summary>
-    /// One FlushBuffer call as the host received it: the world transform in force, the effect, and the
-    /// triangles' vertex positions (three a triangle) read from the buffers through the index buffer.
+    /// One FlushBuffer call as the host received it: the world transform in force and the triangles'
+    /// vertex positions (three a triangle) read from the buffers through the index buffer.
     /// </summary>
     public class DrawnBuffer
     {
-        internal DrawnBuffer(Transform worldTransform, EffectInstance effect, IList<XYZ> vertices)
+        internal DrawnBuffer(Transform worldTransform, IList<XYZ> vertices)
         {
             WorldTransform = worldTransform;
-            Effect = effect;
             Vertices = vertices;
         }
 
         public Transform WorldTransform { get; }
-        public EffectInstance Effect { get; }
         public IList<XYZ> Vertices { get; }
     }
 
@@ -373,7 +367,7 @@ namespace Autodesk.Revit.DB.DirectContext3D
                     throw new Exceptions.ArgumentException("An index runs past the vertex count.");
                 vertices.Add(new XYZ(vertexBuffer.ReadFloat(vertex * stride), vertexBuffer.ReadFloat(vertex * stride + 1), vertexBuffer.ReadFloat(vertex * stride + 2)));
             }
-            s_Drawn.Add(new DrawnBuffer(s_WorldTransform, effectInstance, vertices));
+            s_Drawn.Add(new DrawnBuffer(s_WorldTransform, vertices));
         }
 
         /// <summary>

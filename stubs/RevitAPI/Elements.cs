@@ -297,8 +297,6 @@ namespace Autodesk.Revit.DB
         }
 
         public override GeometryElement get_Geometry(Options options) => new GeometryElement(m_Shape);
-
-        internal IList<GeometryObject> Shape => m_Shape;
     }
 
     public class DirectShape : Element
@@ -324,7 +322,7 @@ namespace Autodesk.Revit.DB
                 throw new Exceptions.ArgumentException("typeId is not a DirectShapeType.");
             DirectShape directShape = CreateElement(document, categoryId);
             directShape.TypeId = typeId;
-            directShape.m_Shape.Add(new GeometryInstance(transform, directShapeType.Shape));
+            directShape.m_Shape.Add(new GeometryInstance(transform));
             return directShape;
         }
 
@@ -334,7 +332,7 @@ namespace Autodesk.Revit.DB
             DirectShapeType directShapeType = document.GetElement(typeId) as DirectShapeType;
             if (directShapeType == null)
                 throw new Exceptions.ArgumentException("No definition type is registered for " + definitionId + ".");
-            return new List<GeometryObject> { new GeometryInstance(transform, directShapeType.Shape) };
+            return new List<GeometryObject> { new GeometryInstance(transform) };
         }
 
         public void SetShape(IList<GeometryObject> shape)
@@ -502,7 +500,6 @@ namespace Autodesk.Revit.DB
         public ProjectLocation ActiveProjectLocation { get; set; } = new ProjectLocation(Transform.Identity);
         public Creation.Document Create { get; }
         public bool IsModifiable => ActiveTransaction != null;
-        public bool IsClosed { get; private set; }
 
         /// <summary>
         /// The failures posted to this document, in the order posted; the host shows them to the user.
@@ -567,7 +564,6 @@ namespace Autodesk.Revit.DB
 
         public bool Close(bool saveModified)
         {
-            IsClosed = true;
             return true;
         }
     }

@@ -124,28 +124,24 @@ namespace Autodesk.Revit.DB
 
     public class GeometryInstance : GeometryObject
     {
-        internal GeometryInstance(Transform transform, IList<GeometryObject> symbolGeometry)
+        internal GeometryInstance(Transform transform)
         {
             Transform = transform;
-            SymbolGeometry = new GeometryElement(symbolGeometry);
         }
 
         public Transform Transform { get; }
-        public GeometryElement SymbolGeometry { get; }
     }
 
     public class Line : GeometryObject
     {
-        private Line(XYZ start, XYZ end)
+        private Line(XYZ start)
         {
             Origin = start;
-            End = end;
         }
 
-        public static Line CreateBound(XYZ start, XYZ end) => new Line(start, end);
+        public static Line CreateBound(XYZ start, XYZ end) => new Line(start);
 
         public XYZ Origin { get; }
-        public XYZ End { get; }
     }
 
     /// <summary>

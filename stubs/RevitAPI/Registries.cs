@@ -191,14 +191,14 @@ namespace Autodesk.Revit.DB
     {
         private static readonly Dictionary<Guid, FailureDefinition> s_Definitions = new Dictionary<Guid, FailureDefinition>();
 
+        private readonly FailureSeverity m_Severity;
+        private readonly string m_Description;
+
         private FailureDefinition(FailureSeverity severity, string description)
         {
-            Severity = severity;
-            Description = description;
+            m_Severity = severity;
+            m_Description = description;
         }
-
-        public FailureSeverity Severity { get; }
-        public string Description { get; }
 
         public static FailureDefinition CreateFailureDefinition(FailureDefinitionId id, FailureSeverity severity, string description)
         {
@@ -206,8 +206,6 @@ namespace Autodesk.Revit.DB
             s_Definitions[id.Guid] = definition;
             return definition;
         }
-
-        internal static FailureDefinition Find(FailureDefinitionId id) => s_Definitions.TryGetValue(id.Guid, out FailureDefinition definition) ? definition : null;
     }
 
     public class FailureMessage
@@ -221,8 +219,6 @@ namespace Autodesk.Revit.DB
         }
 
         public FailureDefinitionId GetFailureDefinitionId() => m_Id;
-
-        public string GetDescriptionText() => FailureDefinition.Find(m_Id)?.Description;
 
         public ICollection<ElementId> GetFailingElements() => m_FailingElements;
 

@@ -103,7 +103,10 @@ namespace ZenteVel.RevitPlugin.Tests
             assertPoints(m_Slabs.Objects[0].Chunk(3).Select(p => new XYZ(p[0] + 100, p[1] + 200, p[2] + 10)), world(m_Host.Draw(document, m_PrfPath)));
             Assert.NotNull(slabs.VertexBufferBlocks);
 
+            ExternalEvent persistEvent = (ExternalEvent)m_Host.Get("m_PersistNodeVisibilityEvent");
+            persistEvent.Run(m_Host.UIApplication);
             layer(m_PvgPath, "Kerb").IsVisible = false;
+            Assert.True(persistEvent.IsPending);
             double feet = ZenteVelDirectContext3DServer.METRES_TO_FEET;
             assertPoints(new[] { new XYZ(1, 2, 3), new XYZ(2, 2, 3), new XYZ(1, 3, 3) }.Select(p => p * feet), world(m_Host.Draw(document, m_PvgPath)));
         }
