@@ -12,19 +12,11 @@ namespace ZenteVel.RevitPlugin
     /// </summary>
     internal class InjectGeometryEventHandler : IExternalEventHandler
     {
-        private class Job
-        {
-            internal Document Document;
-            internal PrfBuildingElementNode BuildingElementNode;
-            internal string RevitCategory;
-            internal Transform Transform;
-        }
-
-        private List<Job> m_Jobs = new List<Job>();
+        private List<(Document Document, PrfBuildingElementNode BuildingElementNode, string RevitCategory, Transform Transform)> m_Jobs = new List<(Document, PrfBuildingElementNode, string, Transform)>();
 
         internal void AddJobToQueue(Document document, PrfBuildingElementNode buildingElementNode, string revitCategory, Transform transform)
         {
-            m_Jobs.Add(new Job { Document = document, BuildingElementNode = buildingElementNode, RevitCategory = revitCategory, Transform = transform });
+            m_Jobs.Add((document, buildingElementNode, revitCategory, transform));
         }
 
         /// <summary>
@@ -67,9 +59,9 @@ namespace ZenteVel.RevitPlugin
 
         public void Execute(UIApplication application)
         {
-            List<Job> jobs = m_Jobs;
-            m_Jobs = new List<Job>();
-            foreach (Job job in jobs)
+            var jobs = m_Jobs;
+            m_Jobs = new List<(Document, PrfBuildingElementNode, string, Transform)>();
+            foreach (var job in jobs)
             {
                 AddLayerGeometryToDocument(job.Document, job.BuildingElementNode, job.RevitCategory, job.Transform);
             }
