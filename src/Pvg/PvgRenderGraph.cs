@@ -55,6 +55,16 @@ namespace ZenteVel.RevitPlugin.Pvg
             return new XYZ(BitConverter.ToSingle(data, offset), BitConverter.ToSingle(data, offset + 4), BitConverter.ToSingle(data, offset + 8));
         }
 
+        private static XYZ minimum(XYZ a, XYZ b)
+        {
+            return new XYZ(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Min(a.Z, b.Z));
+        }
+
+        private static XYZ maximum(XYZ a, XYZ b)
+        {
+            return new XYZ(Math.Max(a.X, b.X), Math.Max(a.Y, b.Y), Math.Max(a.Z, b.Z));
+        }
+
         private void loadVertexBufferBlocks(GeometryBucket geometryBucket)
         {
             if (geometryBucket == null)
@@ -77,8 +87,8 @@ namespace ZenteVel.RevitPlugin.Pvg
                     positions[i] = position;
                     if (hasNormals)
                         normals[i] = readVector(geometryBucket.Normals, BitConverter.ToUInt32(geometryBucket.NormalIndices, indexOffset));
-                    minimumPoint = minimumPoint == null ? position : new XYZ(Math.Min(minimumPoint.X, position.X), Math.Min(minimumPoint.Y, position.Y), Math.Min(minimumPoint.Z, position.Z));
-                    maximumPoint = maximumPoint == null ? position : new XYZ(Math.Max(maximumPoint.X, position.X), Math.Max(maximumPoint.Y, position.Y), Math.Max(maximumPoint.Z, position.Z));
+                    minimumPoint = minimumPoint == null ? position : minimum(minimumPoint, position);
+                    maximumPoint = maximumPoint == null ? position : maximum(maximumPoint, position);
                 }
 
                 // Full blocks share one index buffer; the shorter final block gets its own.
@@ -113,8 +123,8 @@ namespace ZenteVel.RevitPlugin.Pvg
             for (int i = 0; i < m_VertexBufferBlocks.Count; i++)
             {
                 Outline outline = m_VertexBufferBlocks[i].Outline;
-                minimumPoint = i == 0 ? outline.MinimumPoint : new XYZ(Math.Min(minimumPoint.X, outline.MinimumPoint.X), Math.Min(minimumPoint.Y, outline.MinimumPoint.Y), Math.Min(minimumPoint.Z, outline.MinimumPoint.Z));
-                maximumPoint = i == 0 ? outline.MaximumPoint : new XYZ(Math.Max(maximumPoint.X, outline.MaximumPoint.X), Math.Max(maximumPoint.Y, outline.MaximumPoint.Y), Math.Max(maximumPoint.Z, outline.MaximumPoint.Z));
+                minimumPoint = i == 0 ? outline.MinimumPoint : minimum(minimumPoint, outline.MinimumPoint);
+                maximumPoint = i == 0 ? outline.MaximumPoint : maximum(maximumPoint, outline.MaximumPoint);
             }
             return new Outline(minimumPoint, maximumPoint);
         }
