@@ -197,10 +197,10 @@ namespace ZenteVel.RevitPlugin
           {
             long count = geometry.Count;
             long offset = geometry.Offset;
-            // A run can span blocks of SPLIT_SIZE vertices. Integer division gives the first and
-            // last block index. For offset 65000 and count 1000, blocks 0 and 1 are used.
+            // A run can span blocks of SPLIT_SIZE vertices. Integer division of its first and last
+            // vertex gives the block indices. For offset 65000 and count 1000, blocks 0 and 1 are used.
             long bufferOffsetStart = offset / VertexBufferBlock.SPLIT_SIZE;
-            long bufferOffsetEnd = (offset + count) / VertexBufferBlock.SPLIT_SIZE;
+            long bufferOffsetEnd = (offset + count - 1) / VertexBufferBlock.SPLIT_SIZE;
             long accumlatedPrimativeCount = 0;
             for (long iVertexBufferBlock = bufferOffsetStart; iVertexBufferBlock <= bufferOffsetEnd; iVertexBufferBlock++)
             {
@@ -217,8 +217,8 @@ namespace ZenteVel.RevitPlugin
               }
               if (iVertexBufferBlock == bufferOffsetEnd)
               {
-                // The last block draws what remains: 1000 - 535 = 465. If the run ends exactly on
-                // a block boundary, the last pass has a count of zero.
+                // The last block draws what remains: 1000 - 535 = 465. A run that ends exactly on
+                // a block boundary makes no pass into the block after it.
                 blockPrimativeCount = count - accumlatedPrimativeCount;
               }
               else

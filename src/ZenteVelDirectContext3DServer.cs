@@ -195,7 +195,9 @@ namespace ZenteVel.RevitPlugin
                 rotation = document.ActiveProjectLocation.GetTransform();
                 translation = Transform.CreateTranslation(sceneOffset);
             }
-            else if (positioning == PositioningEnum.OriginToInternalOrigin)
+            // Without bounds (no shared-coordinates model loaded in the set) there is no box to
+            // centre on, so the model falls through to its scene offset alone.
+            else if (positioning == PositioningEnum.OriginToInternalOrigin && documentProperties.LowerBound != null)
             {
                 rotation = Transform.Identity;
                 // Half the extent, taken as a vector. Subtracting LowerBound and this half moves

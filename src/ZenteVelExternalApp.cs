@@ -796,7 +796,43 @@ namespace ZenteVel.RevitPlugin
 
         private IRenderGraph loadPvGRenderGraph(string filePath)
         {
-            return new ZenteVel.RevitPlugin.Pvg.PvgRenderGraph(filePath);
+            ZenteVel.RevitPlugin.Pvg.PvgRenderGraph renderGraph;
+            try
+            {
+                renderGraph = new ZenteVel.RevitPlugin.Pvg.PvgRenderGraph(filePath);
+            }
+            catch (IOException e)
+            {
+                TaskDialog.Show("Failed to load PVG file", e.Message);
+                return null;
+            }
+            catch (Exception)
+            {
+                TaskDialog.Show("Failed to load PVG file", "The file \"" + filePath + "\", may be corrupt or damaged");
+                return null;
+            }
+
+            if (renderGraph.SerialisationError != ZenteVel.RevitPlugin.Pvg.RenderGraphSerialisation.SerialisationErrorEnum.SError_NoError)
+            {
+                string message;
+                switch (renderGraph.SerialisationError)
+                {
+                    case ZenteVel.RevitPlugin.Pvg.RenderGraphSerialisation.SerialisationErrorEnum.SError_FileMissing:
+                        message = "The file could not be found: \"" + filePath + "\"";
+                        break;
+                    case ZenteVel.RevitPlugin.Pvg.RenderGraphSerialisation.SerialisationErrorEnum.SError_ProductVersion:
+                    case ZenteVel.RevitPlugin.Pvg.RenderGraphSerialisation.SerialisationErrorEnum.SError_FileVersion:
+                    case ZenteVel.RevitPlugin.Pvg.RenderGraphSerialisation.SerialisationErrorEnum.SError_FormatVersion:
+                        message = "The file cannot be opened because it has a newer file format than that supported by this software: \"" + filePath + "\"";
+                        break;
+                    default:
+                        message = "Failed to read PVG file. The file may be corrupt or damaged: \"" + filePath + "\"";
+                        break;
+                }
+                renderGraph = null;
+                TaskDialog.Show("Failed to load PVG file", message);
+            }
+            return renderGraph;
         }
 
         private IRenderGraph loadPrfRenderGraph(string filePath)
@@ -929,7 +965,8 @@ namespace ZenteVel.RevitPlugin
                 foreach (CoordinationModel coordinationModel in coordinationModelSet)
                 {
                     // Only models using shared coordinates contribute. If none do, both bounds
-                    // stay null and are passed on as null.
+                    // stay null, and the server then places OriginToInternalOrigin models by
+                    // their scene offset alone.
                     if (coordinationModel.Positioning != PositioningEnum.BySharedCoordinates)
                         continue;
                     string filePath = coordinationModel.FilePath;

@@ -89,6 +89,38 @@ namespace ZenteVel.RevitPlugin.Tests
         }
 
         [Fact]
+        public void Link_PvgFilesThatFailToLoad_AreReportedAndGetNoBox_BesideAGoodModel()
+        {
+            Document document = m_Host.OpenDocument().Document;
+            string missing = m_Host.Path("missing.pvg"), noFolder = m_Host.Path(Path.Combine("gone", "site.pvg")), newer = m_Host.Path("newer.pvg");
+            TestFiles.WritePvg(newer, new double[] { 0, 0, 0 }, new float[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }, new[] { ("Road", 0u, 3u) }, "1.4");
+            StringWriter output = new StringWriter();
+            Console.SetOut(output);
+
+            m_Host.Link(document, m_Host.Model(m_PvgPath, FileTypeEnum.Pvg), m_Host.Model(missing, FileTypeEnum.Pvg), m_Host.Model(noFolder, FileTypeEnum.Pvg), m_Host.Model(newer, FileTypeEnum.Pvg));
+
+            Assert.Contains("could not be found: \"" + missing, output.ToString());
+            Assert.Contains("newer file format than that supported by this software: \"" + newer, output.ToString());
+            Assert.Equal(3, output.ToString().Split("Failed to load PVG file").Length - 1);
+            foreach (string failed in new[] { missing, noFolder, newer })
+                Assert.Equal((LoadedEnum.UnLoaded, null), (ZenteVelExternalApp.IsLoaded(failed), m_Host.Box(document, failed)));
+            Assert.NotNull(m_Host.Box(document, m_PvgPath));
+            Assert.Equal(6, world(m_Host.Draw(document, m_PvgPath)).Count);
+        }
+
+        [Fact]
+        public void Link_OriginToInternalOriginWithoutSharedCoordinatesModel_IsFramedAndDrawnAtItsSceneOffset()
+        {
+            Document document = m_Host.OpenDocument().Document;
+
+            m_Host.Link(document, m_Host.Model(m_PrfPath, FileTypeEnum.Prf, PositioningEnum.OriginToInternalOrigin));
+
+            Assert.NotNull(m_Host.Box(document, m_PrfPath));
+            layer(m_PrfPath, "Walls").IsVisible = true;
+            assertPoints(new[] { new XYZ(100, 200, 0), new XYZ(101, 200, 0), new XYZ(100, 201, 0) }, world(m_Host.Draw(document, m_PrfPath)));
+        }
+
+        [Fact]
         public void Draw_VisibleLayersOnly_PlacedByPositioningAndUserTransform()
         {
             Document document = m_Host.OpenDocument().Document;
@@ -111,10 +143,13 @@ namespace ZenteVel.RevitPlugin.Tests
             assertPoints(new[] { new XYZ(1, 2, 3), new XYZ(2, 2, 3), new XYZ(1, 3, 3) }.Select(p => p * feet), world(m_Host.Draw(document, m_PvgPath)));
         }
 
-        [Fact]
-        public void Draw_LargeLayer_SpansBlocksOfSplitSize()
+        [Theory]
+        [InlineData(30000, 2)]
+        // 65535 vertices end exactly on the first block's boundary.
+        [InlineData(21845, 1)]
+        public void Draw_LargeLayer_SpansBlocksOfSplitSize(int triangles, int blocks)
         {
-            float[] points = new float[3 * 3 * 30000];
+            float[] points = new float[3 * 3 * triangles];
             for (int i = 0; i < points.Length; i++)
                 points[i] = i % 7;
             PrfLayer large = new PrfLayer { Objects = new[] { points }, Normals = true };
@@ -125,7 +160,7 @@ namespace ZenteVel.RevitPlugin.Tests
             layer(m_PrfPath, "Walls").IsVisible = true;
             IList<DrawnBuffer> drawn = m_Host.Draw(document, m_PrfPath);
 
-            Assert.Equal(2, layer(m_PrfPath, "Walls").VertexBufferBlocks.Count);
+            Assert.Equal(blocks, layer(m_PrfPath, "Walls").VertexBufferBlocks.Count);
             assertPoints(points.Chunk(3).Select(p => new XYZ(p[0], p[1], p[2])), world(drawn));
         }
 
