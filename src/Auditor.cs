@@ -41,8 +41,8 @@ namespace ZenteVel.RevitPlugin
             {
                 // 60000 ms is one minute. When it expires, GetAsync throws TaskCanceledException,
                 // which is caught below.
-                var cts = new CancellationTokenSource(60000);
-                var response = await m_HttpClient.GetAsync(requestUrl, cts.Token);
+                using var cts = new CancellationTokenSource(60000);
+                using var response = await m_HttpClient.GetAsync(requestUrl, cts.Token);
                 var result = await response.Content.ReadAsStringAsync();
             }
             catch (HttpRequestException hre)

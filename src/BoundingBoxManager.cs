@@ -594,7 +594,7 @@ namespace ZenteVel.RevitPlugin
                 boundingBox.ApplicationId = APPLICATION_ID;
                 string dataId = CoordinationModelPersistor.Instance.PersistCoordinationModel(boundingBox, coordinationModel);
                 boundingBox.ApplicationDataId = dataId;
-                Parameter mark = boundingBox.get_Parameter(BuiltInParameter.ELEM_NAME_PARAM);
+                Parameter mark = boundingBox.get_Parameter(BuiltInParameter.ALL_MODEL_MARK);
                 if (mark != null)
                 {
                     mark.Set(filePath);

@@ -128,7 +128,7 @@ namespace ZenteVel.RevitPlugin
             {
                 String filePath = dialog.FileName;
 
-                String extension = Path.GetExtension(filePath);
+                String extension = Path.GetExtension(filePath).ToLowerInvariant();
                 // Any extension that is neither pvg nor prf/pxf is treated as glTF.
                 FileTypeEnum fileType = FileTypeEnum.Pvg;
                 if (extension.Contains("pvg"))

@@ -86,7 +86,7 @@ namespace ZenteVel.RevitPlugin
         void IList.Insert(int index, object value)
         {
             ((IList)m_CoordinationModels).Insert(index, value);
-            NotifyCollectionChangedEventArgs e = new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, value);
+            NotifyCollectionChangedEventArgs e = new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, value, index);
             OnCollectionChanged(e);
         }
 

@@ -83,7 +83,7 @@ namespace ZenteVel.RevitPlugin
             String fileType = parameters.Length > 1 ? parameters[1] : "" + FileTypeEnum.Prf;
 
             // field2: Positioning constructed from Positioning enum.
-            String positioning = parameters.Length > 2 ? parameters[2] : "" + PositioningEnum.CenterToCenter;
+            String positioning = parameters.Length > 2 ? parameters[2] : "" + PositioningEnum.BySharedCoordinates;
 
             StringBuilder sb = new StringBuilder();
 
@@ -150,7 +150,7 @@ namespace ZenteVel.RevitPlugin
             String fileType = parameters.Length > 1 ? parameters[1] : "" + FileTypeEnum.Prf;
 
             // field2: Positioning constructed from Positioning enum.
-            String positioning = parameters.Length > 2 ? parameters[2] : "" + PositioningEnum.CenterToCenter;
+            String positioning = parameters.Length > 2 ? parameters[2] : "" + PositioningEnum.BySharedCoordinates;
 
             // field3: Visibility Ids.
             String visibilityIdsList = parameters.Length > 3 ? parameters[3] : null;

@@ -72,12 +72,12 @@ namespace ZenteVel.RevitPlugin
 
             if (m_InitialDirectory != null)
             {
-                // Path errors from FileInfo are swallowed, so the picker still opens, just without
-                // a start folder.
+                // Path errors from DirectoryInfo are swallowed, so the picker still opens, just
+                // without a start folder.
                 try
                 {
-                    FileInfo fileInfo = new FileInfo(m_InitialDirectory);
-                    if (fileInfo.Exists)
+                    DirectoryInfo directoryInfo = new DirectoryInfo(m_InitialDirectory);
+                    if (directoryInfo.Exists)
                     {
                         dialog.InitialDirectory = m_InitialDirectory;
                     }

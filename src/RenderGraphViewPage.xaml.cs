@@ -32,7 +32,7 @@ public partial class RenderGraphViewPage : Page, IDockablePaneProvider
         // Create one ContextMenu. Show it for the current item only when the menu button is right-clicked.
         ContextMenu contextMenu = treeViewScene.Resources["ContextMenu"] as ContextMenu;
         // The same ContextMenu resource is handed out on every right-click, and each right-click
-        // adds another Closed handler.
+        // removes its Closed handler before adding it, so only one is ever attached.
         contextMenu.Closed += ContextMenu_Closed;
     }
 
@@ -296,6 +296,7 @@ public partial class RenderGraphViewPage : Page, IDockablePaneProvider
         treeViewItem.IsSelected = true;
 
         ContextMenu contextMenu = treeViewScene.Resources["ContextMenu"] as ContextMenu;
+        contextMenu.Closed -= ContextMenu_Closed;
         contextMenu.Closed += ContextMenu_Closed;
         // Assigning the menu during the preview event is what lets the right-click that follows
         // open it for this item.

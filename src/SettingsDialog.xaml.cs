@@ -127,12 +127,13 @@ public partial class SettingsDialog : Window
             FileStream stream;
             try
             {
-                // Create truncates an existing file. Any open failure is ignored and nothing is
+                // Create truncates an existing file. An open failure is reported and nothing is
                 // written.
                 stream = new FileStream(filename, FileMode.Create);
             }
-            catch (System.Exception)
+            catch (System.Exception exception)
             {
+                MessageBox.Show(exception.Message, "Export Category Mappings");
                 stream = null;
             }
 
@@ -156,7 +157,7 @@ public partial class SettingsDialog : Window
             FileStream stream;
             try
             {
-                stream = new FileStream(filename, FileMode.Open);
+                stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             }
             catch (System.Exception)
             {
@@ -185,7 +186,7 @@ public partial class SettingsDialog : Window
             FileStream stream;
             try
             {
-                stream = new FileStream(filename, FileMode.Open);
+                stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             }
             catch (System.Exception)
             {

@@ -30,8 +30,8 @@ namespace ZenteVel.RevitPlugin
                     // Two-second timeout, so an unreachable server does not hold up the caller for
                     // long.
                     request.Timeout = 2000;
-                    var response = request.GetResponse() as HttpWebResponse;
-                    XmlTextReader reader = new XmlTextReader(response.GetResponseStream());
+                    using var response = request.GetResponse() as HttpWebResponse;
+                    using XmlTextReader reader = new XmlTextReader(response.GetResponseStream());
                     // With no resolver, the reader fetches no external DTDs or entities named by
                     // the downloaded file.
                     reader.XmlResolver = null;

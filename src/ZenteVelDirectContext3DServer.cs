@@ -195,9 +195,10 @@ namespace ZenteVel.RevitPlugin
                 rotation = document.ActiveProjectLocation.GetTransform();
                 translation = Transform.CreateTranslation(sceneOffset);
             }
-            // Without bounds (no shared-coordinates model loaded in the set) there is no box to
-            // centre on, so the model falls through to its scene offset alone.
-            else if (positioning == PositioningEnum.OriginToInternalOrigin && documentProperties.LowerBound != null)
+            // Without bounds (no registered properties, or no shared-coordinates model loaded in
+            // the set) there is no box to centre on, so the model falls through to its scene
+            // offset alone.
+            else if (positioning == PositioningEnum.OriginToInternalOrigin && documentProperties?.LowerBound != null)
             {
                 rotation = Transform.Identity;
                 // Half the extent, taken as a vector. Subtracting LowerBound and this half moves
@@ -233,7 +234,7 @@ namespace ZenteVel.RevitPlugin
             XYZ minimumPoint = outline.MinimumPoint;
             XYZ maximumPoint = outline.MaximumPoint;
 
-            return new Outline(transform.OfPoint(minimumPoint), transform.OfPoint(maximumPoint));
+            return transformOutline(transform, minimumPoint, maximumPoint);
         }
 
         /// <summary>
@@ -252,7 +253,21 @@ namespace ZenteVel.RevitPlugin
             XYZ minimumPoint = outline.MinimumPoint;
             XYZ maximumPoint = outline.MaximumPoint;
 
-            return new Outline(transform.OfPoint(minimumPoint),transform.OfPoint(maximumPoint));
+            return transformOutline(transform, minimumPoint, maximumPoint);
+        }
+
+        /// <summary>
+        /// Bounds all eight transformed corners, because a rotated project location can swap or
+        /// widen the extent that the two transformed corners alone would give.
+        /// </summary>
+        private static Outline transformOutline(Transform transform, XYZ minimumPoint, XYZ maximumPoint)
+        {
+            Outline outline = new Outline(transform.OfPoint(minimumPoint), transform.OfPoint(minimumPoint));
+            foreach (double x in new[] { minimumPoint.X, maximumPoint.X })
+                foreach (double y in new[] { minimumPoint.Y, maximumPoint.Y })
+                    foreach (double z in new[] { minimumPoint.Z, maximumPoint.Z })
+                        outline.AddPoint(transform.OfPoint(new XYZ(x, y, z)));
+            return outline;
         }
 
         /// <summary>

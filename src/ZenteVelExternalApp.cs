@@ -689,7 +689,7 @@ namespace ZenteVel.RevitPlugin
             CoordinationModel coordinationModel = CoordinationModelPersistor.Instance.RestoreCoordinationModel(boundingBox); // restore the coordination model from the bouding box
             string filePath = coordinationModel.FilePath;
             if (filePath == null)
-                return coordinationModel;
+                return null;
 
             FileInfo fileInfo = new FileInfo(filePath);
             if (fileInfo.Exists == false)   // If the file doesn't exist, then show the relocate file common dialog box

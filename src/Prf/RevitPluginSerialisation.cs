@@ -111,7 +111,7 @@ namespace ZenteVel.RevitPlugin.Prf
         {
             bool bResult = false;
             m_FilePath = renderGraph.FilePath;
-            using (var reader = new BinaryReader(File.Open(renderGraph.FilePath, FileMode.Open)))
+            using (var reader = new BinaryReader(File.Open(renderGraph.FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
                 bResult = this.serialise(reader, renderGraph);
             }
@@ -156,7 +156,7 @@ namespace ZenteVel.RevitPlugin.Prf
             // read the count from and null is returned.
             if (count.HasValue == false && tableEntry.GeometryPosition >= 0)
             {
-                using (var reader = new BinaryReader(File.Open(m_FilePath, FileMode.Open)))
+                using (var reader = new BinaryReader(File.Open(m_FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                 {
                     reader.BaseStream.Position = tableEntry.GeometryPosition;
                     this.updateObjectCount(reader, tableEntry);
@@ -186,7 +186,7 @@ namespace ZenteVel.RevitPlugin.Prf
             }
 
             bool result = false;
-            using (var reader = new BinaryReader(File.Open(m_FilePath, FileMode.Open)))
+            using (var reader = new BinaryReader(File.Open(m_FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
                 reader.BaseStream.Position = tableEntry.GeometryPosition;
                 var vertexCount = tableEntry.VertexCount;
@@ -196,8 +196,8 @@ namespace ZenteVel.RevitPlugin.Prf
         }
 
         /// <summary>
-        /// Unlike loadGeometry, this does not check for a negative geometry position, so such an
-        /// entry fails when the position is set on the stream.
+        /// Like loadGeometry, an entry with a negative geometry position has no surfaces, and null
+        /// is returned.
         /// </summary>
         public IList<RevitSurface> getRevitSurfaces(PrfRenderGraphNode renderGraphNode, RevitMaterial material, Transform transform)
         {
@@ -206,13 +206,13 @@ namespace ZenteVel.RevitPlugin.Prf
                 return null;
             }
             TableEntry tableEntry = null;
-            if (m_IndexTable.TryGetValue(renderGraphNode.Id, out tableEntry) == false)
+            if (m_IndexTable.TryGetValue(renderGraphNode.Id, out tableEntry) == false || tableEntry.GeometryPosition < 0)
             {
                 return null;
             }
 
             IList<RevitSurface> listRevitSurfaces = null;
-            using (var reader = new BinaryReader(File.Open(m_FilePath, FileMode.Open)))
+            using (var reader = new BinaryReader(File.Open(m_FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
                 reader.BaseStream.Position = tableEntry.GeometryPosition;
                 listRevitSurfaces = this.getRevitSurfaces(reader, renderGraphNode, material, transform);

@@ -108,7 +108,7 @@ namespace ZenteVel.RevitPlugin.Pvg
 
             try
             {
-                using BinaryReader binaryReader = new BinaryReader(File.Open(renderGraph.FilePath, FileMode.Open));
+                using BinaryReader binaryReader = new BinaryReader(File.Open(renderGraph.FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
 
                 m_BinaryReader = binaryReader;
 
@@ -133,7 +133,7 @@ namespace ZenteVel.RevitPlugin.Pvg
 
             try
             {
-                using BinaryReader binaryReader = new BinaryReader(File.Open(filePath, FileMode.Open));
+                using BinaryReader binaryReader = new BinaryReader(File.Open(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
 
                 m_BinaryReader = binaryReader;
 
@@ -791,7 +791,7 @@ namespace ZenteVel.RevitPlugin.Pvg
         /// <summary>
         /// Reads or skips the bulk arrays, with counts given up front. Vertices and normals take 12
         /// bytes each (three floats), colours and texture coordinates 8 bytes, and indices 4 bytes.
-        /// Colours and texture coordinate indices are always skipped. A null bucket skips
+        /// Colours, texture coordinates and texture coordinate indices are always skipped. A null bucket skips
         /// everything.
         /// </summary>
         private bool serialiseGeometryBucketData(GeometryBucket geometryBucket)
@@ -835,6 +835,7 @@ namespace ZenteVel.RevitPlugin.Pvg
                 }
 
                 m_BinaryReader.BaseStream.Position += byteLengthWithinStream(lastDefinedColour, 4 * 2);
+                m_BinaryReader.BaseStream.Position += byteLengthWithinStream(lastDefinedTextureCoordinate, 4 * 2);
 
                 if (geometryBucket != null)
                 {

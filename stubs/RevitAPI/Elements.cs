@@ -71,14 +71,20 @@ namespace Autodesk.Revit.DB
 
         internal BuiltInParameter Id { get; }
 
+        /// <summary>
+        /// The name parameter is the element's name, as in the host.
+        /// </summary>
         public bool Set(string value)
         {
             m_Element.Document.CheckModifiable();
-            m_Value = value;
+            if (Id == BuiltInParameter.ELEM_NAME_PARAM)
+                m_Element.Name = value;
+            else
+                m_Value = value;
             return true;
         }
 
-        public string AsString() => m_Value;
+        public string AsString() => Id == BuiltInParameter.ELEM_NAME_PARAM ? m_Element.Name : m_Value;
     }
 
     /// <summary>

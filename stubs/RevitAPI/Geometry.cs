@@ -84,6 +84,15 @@ namespace Autodesk.Revit.DB
 
         public XYZ MinimumPoint { get; set; }
         public XYZ MaximumPoint { get; set; }
+
+        /// <summary>
+        /// Widens the outline to take in the point.
+        /// </summary>
+        public void AddPoint(XYZ point)
+        {
+            MinimumPoint = new XYZ(Math.Min(MinimumPoint.X, point.X), Math.Min(MinimumPoint.Y, point.Y), Math.Min(MinimumPoint.Z, point.Z));
+            MaximumPoint = new XYZ(Math.Max(MaximumPoint.X, point.X), Math.Max(MaximumPoint.Y, point.Y), Math.Max(MaximumPoint.Z, point.Z));
+        }
     }
 
     public class Color

@@ -64,6 +64,8 @@ namespace ZenteVel.RevitPlugin.Tests
             Assert.Equal((m_PvgPath, FileTypeEnum.Pvg, PositioningEnum.CenterToCenter), (stored.FilePath, stored.FileType, stored.Positioning));
             Outline outline = m_Host.Server(m_PrfPath).GetInitialBoundingBox(document);
             assertPoints(new[] { new XYZ(100, 200, 0), new XYZ(102, 202, 1) }, new[] { outline.MinimumPoint, outline.MaximumPoint });
+            DirectShape prfBox = m_Host.Box(document, m_PrfPath);
+            Assert.Equal(("building.prf", m_PrfPath), (prfBox.Name, prfBox.get_Parameter(BuiltInParameter.ALL_MODEL_MARK).AsString()));
 
             m_Host.Link(document, m_Host.Model(m_PrfPath, FileTypeEnum.Prf));
 
@@ -106,6 +108,53 @@ namespace ZenteVel.RevitPlugin.Tests
                 Assert.Equal((LoadedEnum.UnLoaded, null), (ZenteVelExternalApp.IsLoaded(failed), m_Host.Box(document, failed)));
             Assert.NotNull(m_Host.Box(document, m_PvgPath));
             Assert.Equal(6, world(m_Host.Draw(document, m_PvgPath)).Count);
+        }
+
+        [Fact]
+        public void Link_TexturedPvg_IsReadPastItsTextureCoordinates()
+        {
+            TestFiles.WritePvg(m_PvgPath, new double[] { 1, 2, 3 }, new float[] { 0, 0, 0, 1, 0, 0, 0, 1, 0 }, new[] { ("Road", 0u, 3u) }, textureCoordinates: 3);
+            Document document = m_Host.OpenDocument().Document;
+
+            m_Host.Link(document, m_Host.Model(m_PvgPath, FileTypeEnum.Pvg));
+
+            double feet = ZenteVelDirectContext3DServer.METRES_TO_FEET;
+            assertPoints(new[] { new XYZ(1, 2, 3), new XYZ(2, 2, 3), new XYZ(1, 3, 3) }.Select(p => p * feet), world(m_Host.Draw(document, m_PvgPath)));
+        }
+
+        [Fact]
+        public void Link_FilesHeldOpenByAnotherReader_LoadAndDraw()
+        {
+            Document document = m_Host.OpenDocument().Document;
+
+            using (File.Open(m_PrfPath, FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (File.Open(m_PvgPath, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                m_Host.Link(document, m_Host.Model(m_PrfPath, FileTypeEnum.Prf), m_Host.Model(m_PvgPath, FileTypeEnum.Pvg));
+                layer(m_PrfPath, "Walls").IsVisible = true;
+
+                Assert.Equal((3, 6), (world(m_Host.Draw(document, m_PrfPath)).Count, world(m_Host.Draw(document, m_PvgPath)).Count));
+            }
+        }
+
+        [Fact]
+        public void Bounds_UnderARotatedProjectLocation_AndForAnUnregisteredDocument_BoundTheModel()
+        {
+            Document document = m_Host.OpenDocument().Document;
+            // A quarter turn about Z: (x, y, z) goes to (-y, x, z).
+            Transform quarterTurn = Transform.Identity;
+            quarterTurn.BasisX = new XYZ(0, 1, 0);
+            quarterTurn.BasisY = new XYZ(-1, 0, 0);
+            document.ActiveProjectLocation = new ProjectLocation(quarterTurn);
+            m_Host.Link(document, m_Host.Model(m_PrfPath, FileTypeEnum.Prf));
+            ZenteVelDirectContext3DServer server = m_Host.Server(m_PrfPath);
+
+            foreach (Outline outline in new[] { server.GetInitialBoundingBox(document), server.GetBoundingBox(new View(document)) })
+                assertPoints(new[] { new XYZ(-202, 100, 0), new XYZ(-200, 102, 1) }, new[] { outline.MinimumPoint, outline.MaximumPoint });
+
+            Document unregistered = m_Host.OpenDocument("other.rvt").Document;
+            foreach (Outline outline in new[] { server.GetInitialBoundingBox(unregistered), server.GetBoundingBox(new View(unregistered)) })
+                assertPoints(new[] { new XYZ(100, 200, 0), new XYZ(102, 202, 1) }, new[] { outline.MinimumPoint, outline.MaximumPoint });
         }
 
         [Fact]

@@ -190,9 +190,10 @@ namespace ZenteVel.RevitPlugin.Tests
         /// <summary>
         /// A scene offset by offset metres whose surface bucket holds the triangles of points (in
         /// metres), indexed in order, with one geometry node a layer drawing the given index ranges
-        /// (start, count).
+        /// (start, count). Textured geometry adds textureCoordinates texture coordinates and a
+        /// texture coordinate index for each vertex index.
         /// </summary>
-        public static void WritePvg(string path, double[] offset, float[] points, IList<(string Name, uint Start, uint Count)> layers, string fileVersion = "1.3")
+        public static void WritePvg(string path, double[] offset, float[] points, IList<(string Name, uint Start, uint Count)> layers, string fileVersion = "1.3", uint textureCoordinates = 0)
         {
             using (BinaryWriter writer = new BinaryWriter(File.Create(path)))
             {
@@ -216,14 +217,16 @@ namespace ZenteVel.RevitPlugin.Tests
                 writer.Write(count);
                 writer.Write((ulong)0);
                 writer.Write((ulong)0);
-                writer.Write((ulong)0);
+                writer.Write((ulong)textureCoordinates);
                 writer.Write(count);
                 writer.Write((ulong)0);
-                writer.Write((ulong)0);
+                writer.Write(textureCoordinates > 0 ? count : 0ul);
                 foreach (float value in points)
                     writer.Write(value);
+                writer.Write(new byte[8 * textureCoordinates]);
                 for (uint i = 0; i < count; i++)
                     writer.Write(i);
+                writer.Write(new byte[textureCoordinates > 0 ? 4 * count : 0]);
 
                 pvgBlock(writer, "hdr", 0);
                 writer.Write((ulong)0);
