@@ -434,20 +434,20 @@ namespace ZenteVel.RevitPlugin
             XYZ vZ = new XYZ(0, 0, fwd.Z);
             // These are the top corners above the X and Y ends: (fwd.X, 0, fwd.Z) and (0, fwd.Y,
             // fwd.Z), both relative to p0.
-            XYZ ltn0 = new XYZ(fwd.X, 0, fwd.Z);
-            XYZ ltn2 = new XYZ(0, fwd.Y, fwd.Z);
+            XYZ vXZ = new XYZ(fwd.X, 0, fwd.Z);
+            XYZ vYZ = new XYZ(0, fwd.Y, fwd.Z);
             bbGOs.Add(Line.CreateBound(p0, p0 + vX));
             bbGOs.Add(Line.CreateBound(p0 + vX, p0 + vX + vY));
             bbGOs.Add(Line.CreateBound(p0 + vX + vY, p0 + vY));
             bbGOs.Add(Line.CreateBound(p0 + vY, p0));
             bbGOs.Add(Line.CreateBound(p0, p0 + vZ));
-            bbGOs.Add(Line.CreateBound(p0 + vX, p0 + ltn0));
+            bbGOs.Add(Line.CreateBound(p0 + vX, p0 + vXZ));
             bbGOs.Add(Line.CreateBound(p0 + vX + vY, p1));
-            bbGOs.Add(Line.CreateBound(p0 + vY, p0 + ltn2));
-            bbGOs.Add(Line.CreateBound(p0 + vZ, p0 + ltn0));
-            bbGOs.Add(Line.CreateBound(p0 + ltn0, p1));
-            bbGOs.Add(Line.CreateBound(p1, p0 + ltn2));
-            bbGOs.Add(Line.CreateBound(p0 + ltn2, p0 + vZ));
+            bbGOs.Add(Line.CreateBound(p0 + vY, p0 + vYZ));
+            bbGOs.Add(Line.CreateBound(p0 + vZ, p0 + vXZ));
+            bbGOs.Add(Line.CreateBound(p0 + vXZ, p1));
+            bbGOs.Add(Line.CreateBound(p1, p0 + vYZ));
+            bbGOs.Add(Line.CreateBound(p0 + vYZ, p0 + vZ));
             directShapeType.SetShape(bbGOs);
         }
 
@@ -502,7 +502,7 @@ namespace ZenteVel.RevitPlugin
             // A type whose shape was not made by setShape, or one with fewer than 11 curves,
             // breaks this lookup.
             XYZ dsMinimumPoint = linesList[0].Origin; // Revit Direct Shape MinimumPoint
-            // Index 10 is the edge p1 -> p0+ltn2 as built by setShape, so its origin is the
+            // Index 10 is the edge p1 -> p0+vYZ as built by setShape, so its origin is the
             // maximum point. This depends on the geometry being read back in the same order the
             // twelve lines were added.
             XYZ dsMaximumPoint = linesList[10].Origin; // Revit Direct Shape MaximumPoint

@@ -247,8 +247,8 @@ namespace ZenteVel.RevitPlugin
             // A cancelled dialog keeps the current path.
             if (result == true)
             {
-                string prfFilePath = openFileDlog.FileName;
-                familyTemplateTextBox.Text = prfFilePath;
+                string familyTemplateFile = openFileDlog.FileName;
+                familyTemplateTextBox.Text = familyTemplateFile;
             }
             // Runs whether or not a file was picked, so OK is disabled if the kept file no longer
             // exists.

@@ -49,13 +49,13 @@ namespace ZenteVel.RevitPlugin
         {
             // Example: with ActualWidth 700, both buttons 75 and the version text 200, the result
             // is 700 - 60 - 350 = 290.
-            double width_ = ActualWidth - 60 - (okButton.ActualWidth + cancelButton.ActualWidth + versionText.ActualWidth);
-            if (width_ < 0)
+            double width = ActualWidth - 60 - (okButton.ActualWidth + cancelButton.ActualWidth + versionText.ActualWidth);
+            if (width < 0)
             {
                 // Clamped because WPF rejects a negative Width.
-                width_ = 0;
+                width = 0;
             }
-            separatorLabel.Width = width_;
+            separatorLabel.Width = width;
         }
 
         public CoordinationModelSet CoordinationModelSet

@@ -705,22 +705,22 @@ namespace ZenteVel.RevitPlugin
                 {
                     try
                     {
-                        FileInfo fileInfo2 = new FileInfo(uiDocument.Document.PathName); // the current document is usually the one that tried to find the missing file
-                        string documentDirectory = fileInfo2.DirectoryName;
+                        FileInfo documentFileInfo = new FileInfo(uiDocument.Document.PathName); // the current document is usually the one that tried to find the missing file
+                        string documentDirectory = documentFileInfo.DirectoryName;
                         string initialDirectory = documentDirectory;
-                        string relentPath = coordinationModel.RelativePath;
-                        if (relentPath != null)
+                        string relativePath = coordinationModel.RelativePath;
+                        if (relativePath != null)
                         {
-                            string fileName2 = fileInfo.Name;
+                            string fileName = fileInfo.Name;
                             // The candidate path is the document folder, the separator, the stored
                             // relative path and then the file name joined straight together. This
                             // only works if the relative path ends in a separator. Example: folder
                             // C:\p, relative path scans\ and name a.prf give C:\p\scans\a.prf.
-                            FileInfo relentPathFileInfo = new FileInfo(string.Concat(documentDirectory, Path.DirectorySeparatorChar.ToString(), relentPath, fileName2));
-                            if (relentPathFileInfo.Exists == true)
+                            FileInfo relativePathFileInfo = new FileInfo(string.Concat(documentDirectory, Path.DirectorySeparatorChar.ToString(), relativePath, fileName));
+                            if (relativePathFileInfo.Exists == true)
                             {
-                                relocateMissingFileDialog.RelocatedFile = relentPathFileInfo.FullName;
-                                initialDirectory = relentPathFileInfo.DirectoryName;
+                                relocateMissingFileDialog.RelocatedFile = relativePathFileInfo.FullName;
+                                initialDirectory = relativePathFileInfo.DirectoryName;
                             }
                         }
                         if (initialDirectory != null)
@@ -794,7 +794,7 @@ namespace ZenteVel.RevitPlugin
             m_UIApplication = uiDocument.Application;
         }
 
-        private IRenderGraph loadPvGRenderGraph(string filePath)
+        private IRenderGraph loadPvgRenderGraph(string filePath)
         {
             ZenteVel.RevitPlugin.Pvg.PvgRenderGraph renderGraph;
             try
@@ -931,7 +931,7 @@ namespace ZenteVel.RevitPlugin
                     switch(fileType)
                     {
                         case FileTypeEnum.Pvg:
-                            renderGraph = loadPvGRenderGraph(filePath);
+                            renderGraph = loadPvgRenderGraph(filePath);
                             break;
                         case FileTypeEnum.Prf:
                             renderGraph = loadPrfRenderGraph(filePath);

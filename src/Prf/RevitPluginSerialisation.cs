@@ -326,8 +326,8 @@ namespace ZenteVel.RevitPlugin.Prf
             try
             {
                 // A maximum of zero means only header version 0 is accepted.
-                uint serialiseVeropsion = 0;
-                if (this.serialiseObjectNameAndVersion(reader, strSerialiseHeader, ref serialiseVeropsion) == false)
+                uint serialiseVersion = 0;
+                if (this.serialiseObjectNameAndVersion(reader, strSerialiseHeader, ref serialiseVersion) == false)
                 {
                     return false;
                 }
@@ -400,13 +400,13 @@ namespace ZenteVel.RevitPlugin.Prf
         /// Element and Name are required, and a missing one throws a NullReferenceException that
         /// the hierarchy reader reports as a corrupt file.
         /// </summary>
-        private void buildBuildingElements(XElement buildinElements, PrfHierarchyElementNode hierarchyElementNode)
+        private void buildBuildingElements(XElement buildingElements, PrfHierarchyElementNode hierarchyElementNode)
         {
-            if (buildinElements == null)
+            if (buildingElements == null)
             {
                 return;
             }
-            IEnumerable<XElement> niter = buildinElements.Elements(strBuildingElement);
+            IEnumerable<XElement> niter = buildingElements.Elements(strBuildingElement);
             foreach (var buildingElement in niter)
             {
                 var isVisible = buildingElement.Attribute(strVisibleAttribute);
@@ -751,7 +751,7 @@ namespace ZenteVel.RevitPlugin.Prf
             {
                 long vcount = (remaining > 0 && i == recordCount - 1) ? remaining : VertexBufferBlock.SPLIT_SIZE;
                 long sizeInBytes = vcount * FLOAT_SIZE * VERTEX_SIZE_IN_FLOATS * 2;   // Position & Normal
-                byte[] btemp = reader.ReadBytes((int)sizeInBytes);
+                byte[] byteArray = reader.ReadBytes((int)sizeInBytes);
 
                 VertexBufferBlockPositionNormal vertexBlock;
 
@@ -766,7 +766,7 @@ namespace ZenteVel.RevitPlugin.Prf
                     vertexBlock = new VertexBufferBlockPositionNormal(vcount, null, new SingleIndexBufferProvider(vcount));
                 }
 
-                vertexBlock.WriteRawVertices(btemp);
+                vertexBlock.WriteRawVertices(byteArray);
                 vertexBlock.FinalizeBuffer();
                 blocks.Add(vertexBlock);
             }

@@ -1044,7 +1044,7 @@ namespace ZenteVel.RevitPlugin.Pvg
             return true;
         }
 
-        private bool serialiseGeometryModel(RenderGraphNode renderGraphNodel)
+        private bool serialiseGeometryModel(RenderGraphNode renderGraphNode)
         {
             try
             {
@@ -1056,7 +1056,7 @@ namespace ZenteVel.RevitPlugin.Pvg
 
                 UInt64 collectionCount = m_BinaryReader.ReadUInt64();
                 // Only one collection is read, however large the count.
-                if (collectionCount > 0 && !serialiseGeometryCollection(renderGraphNodel))
+                if (collectionCount > 0 && !serialiseGeometryCollection(renderGraphNode))
                 {
                     return false;
                 }
@@ -1070,7 +1070,7 @@ namespace ZenteVel.RevitPlugin.Pvg
             return true;
         }
 
-        private bool serialiseGeometryCollection(RenderGraphNode renderGraphNodel)
+        private bool serialiseGeometryCollection(RenderGraphNode renderGraphNode)
         {
             try
             {
@@ -1083,7 +1083,7 @@ namespace ZenteVel.RevitPlugin.Pvg
                 UInt64 setCount = m_BinaryReader.ReadUInt64();
                 for (UInt64 i = 0; i < setCount; i++)
                 {
-                    if (!serialiseGeometrySet(renderGraphNodel))
+                    if (!serialiseGeometrySet(renderGraphNode))
                     {
                         return false;
                     }
