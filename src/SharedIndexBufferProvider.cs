@@ -12,7 +12,7 @@ namespace ZenteVel.RevitPlugin
     internal static SharedIndexBufferProvider Instance => s_SharedIndexBuffer;
 
     private SharedIndexBufferProvider()
-      : base(65535)
+      : base(VertexBufferBlock.SPLIT_SIZE)
     { }
 
     /// <summary>

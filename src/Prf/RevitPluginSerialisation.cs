@@ -1036,7 +1036,7 @@ namespace ZenteVel.RevitPlugin.Prf
                     {
                         byte[] guidData = new byte[GUID_SIZE];
                         long guidDataIndex = i * GUID_SIZE;
-                        Buffer.BlockCopy(guidsData, (int)guidDataIndex, guidData, 0, 16);
+                        Buffer.BlockCopy(guidsData, (int)guidDataIndex, guidData, 0, (int)GUID_SIZE);
                         guid = new Guid(guidData);
                     }
                     else

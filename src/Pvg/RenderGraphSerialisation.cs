@@ -215,8 +215,7 @@ namespace ZenteVel.RevitPlugin.Pvg
                     // Converts metres to feet, since 1 m = 3.2808398950131235 ft. An offset of
                     // (10, 0, 2) m becomes about (32.81, 0, 6.56) ft. This assumes the file stores
                     // metres.
-                    XYZ feetSceneOffset = geometryBucketCollection.SceneOffset * 3.2808398950131235;
-                    renderGraph.SceneOffset = feetSceneOffset;
+                    renderGraph.SceneOffset = geometryBucketCollection.SceneOffset * ZenteVelDirectContext3DServer.METRES_TO_FEET;
 
                     //RenderGraph
                     success = serialiseRenderGraph(renderGraph.SceneRoot, renderGraph.VertexBufferBlocks);
