@@ -495,8 +495,7 @@ namespace ZenteVel.RevitPlugin
             foreach (GeometryObject geo in directShapeType.get_Geometry(opts))
             {
                 if (geo == null) continue;
-                Line tempLine = geo as Line;
-                linesList.Add(tempLine);
+                linesList.Add(geo as Line);
             }
             // Index 0 is the first edge setShape adds, which starts at the outline minimum point.
             // A type whose shape was not made by setShape, or one with fewer than 11 curves,

@@ -82,7 +82,7 @@ namespace ZenteVel.RevitPlugin
 
                 foreach (Level level in value)
                 {
-                    comboReferenceLevel.Items.Add((level as Element).Name);
+                    comboReferenceLevel.Items.Add(level.Name);
                 }
 
                 comboReferenceLevel.SelectedItem = NONE;

@@ -70,7 +70,7 @@ namespace ZenteVel.RevitPlugin
         {
             // Start by pulling out the file path, file type and positioning parameters.
 
-            String appData = ((Element)boundingBox).ApplicationDataId;
+            String appData = boundingBox.ApplicationDataId;
             // Requires a non-null ApplicationDataId. Split always yields at least one element, so
             // without any '|' the whole string becomes filePath.
             String[] parameters = appData.Split(PARAMETER_SPLITTER);
@@ -114,7 +114,7 @@ namespace ZenteVel.RevitPlugin
         {
             IList<String> visibleNodeIds = new List<String>();
 
-            String appData = ((Element)boundingBox).ApplicationDataId;
+            String appData = boundingBox.ApplicationDataId;
 
             String[] parameters = appData.Split(PARAMETER_SPLITTER);
 
@@ -141,7 +141,7 @@ namespace ZenteVel.RevitPlugin
         {
             // Start by pulling out the file path, file type and positioning parameters.
 
-            String appData = ((Element)boundingBox).ApplicationDataId;
+            String appData = boundingBox.ApplicationDataId;
             String[] parameters = appData.Split(PARAMETER_SPLITTER);
 
             String filePath = parameters.Length > 0 ? parameters[0] : "";
@@ -194,9 +194,7 @@ namespace ZenteVel.RevitPlugin
                 sb.Append(visibilityIdsList);
             }
 
-            String toReturn = sb.ToString();
-
-            return toReturn;
+            return sb.ToString();
         }
 
         /// <summary>
@@ -246,14 +244,11 @@ namespace ZenteVel.RevitPlugin
                 sb.Append(visibilityIdsList);
             }
 
-            appData = sb.ToString();
-
-            return appData;
+            return sb.ToString();
         }
 
         internal CoordinationModel RestoreCoordinationModel(DirectShape boundingBox)
         {
-            _ = boundingBox.Document.PathName;
             // Requires a non-null ApplicationDataId.
             String[] parameters = boundingBox.ApplicationDataId.Split(PARAMETER_SPLITTER);
 

@@ -175,8 +175,7 @@ namespace ZenteVel.RevitPlugin
       if (displayStyle != DisplayStyle.Shading
           && displayStyle != DisplayStyle.ShadingWithEdges)
       {
-        Autodesk.Revit.DB.Color emissiveColor = surfaceColor;
-        effect.SetEmissiveColor(emissiveColor);
+        effect.SetEmissiveColor(surfaceColor);
       }
       return effect;
     }

@@ -196,7 +196,7 @@ namespace ZenteVel.RevitPlugin
             {
                 // Assumes three vertices per triangle. Example: 3000 subtree vertices gives 1000
                 // triangles, shown as "1k".
-                UInt64 count = (UInt64)m_SubTreeVertexCount / 3;
+                UInt64 count = m_SubTreeVertexCount / 3;
                 return formatCount(count);
             }
         }

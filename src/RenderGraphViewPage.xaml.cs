@@ -100,7 +100,7 @@ public partial class RenderGraphViewPage : Page, IDockablePaneProvider
     public void SetupDockablePane(DockablePaneProviderData data)
     {
         // Revit hosts this page as the contents of the dockable pane.
-        data.FrameworkElement = this as FrameworkElement;
+        data.FrameworkElement = this;
         data.InitialState = new DockablePaneState();
         data.InitialState.DockPosition = DockPosition.Right;
         data.InitialState.TabBehind = DockablePanes.BuiltInDockablePanes.ProjectBrowser;

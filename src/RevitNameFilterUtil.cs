@@ -8,8 +8,7 @@ namespace ZenteVel.RevitPlugin
         {
             // Each of \ : { } [ ] | ; < > ? ` ~ becomes one underscore, so the length is kept. For
             // example "A:B[1]" gives "A_B_1_".
-            string name2 = Regex.Replace(name, @"[\\\:{}[\]\|\;<>?`~]", "_");
-            return name2;
+            return Regex.Replace(name, @"[\\\:{}[\]\|\;<>?`~]", "_");
         }
     }
 }

@@ -63,7 +63,6 @@ namespace ZenteVel.RevitPlugin
             //we create an unique id.
             m_ServerId = Guid.NewGuid();
             
-            m_DocumentProperties = null;
             m_renderGraph = renderGraph;
             m_DocumentProperties = new Dictionary<Document, DocumentProperties>();
         }

@@ -48,9 +48,6 @@ namespace ZenteVel.RevitPlugin.Prf
                 string definitionName = "";
 
                 string strElementFormattedName = m_Element.FormattedName;
-                // This value is read but unused. The type part of the result comes from
-                // Type.FormattedName.
-                string strTypeFormattedName = m_Type.Name;
                 string strTypeInstanceFormattedName = m_TypeInstance.FormattedName;
 
                 if (strTypeInstanceFormattedName != null && strTypeInstanceFormattedName.Length > 0)

@@ -931,9 +931,7 @@ namespace ZenteVel.RevitPlugin.Prf
 
                 // The "counts" element is not read here; a single geometry covering all vertices is added instead.
 
-                ulong startIndex = 0;
-
-                renderGraphNode.Geometry.Add(new RenderGraphGeometry((long)startIndex, (long)vertexCount));
+                renderGraphNode.Geometry.Add(new RenderGraphGeometry(0, (long)vertexCount));
             }
             catch (Exception)
             {

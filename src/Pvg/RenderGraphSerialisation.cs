@@ -317,7 +317,7 @@ namespace ZenteVel.RevitPlugin.Pvg
 
                 //Populate object or blank
                 geometryBucket.SceneOffset = sceneOffset;
-                geometryBucket.Traits = new GeometryTraits(geometryType);
+                geometryBucket.Traits = geometryTraits;
                 geometryBucket.GlobalTextureSet = globalTextureSet;
                 // When loadData is false, a null is passed so the data reader advances past the
                 // arrays instead of allocating them.
@@ -514,9 +514,7 @@ namespace ZenteVel.RevitPlugin.Pvg
             // throws instead of reading.
             byte[] bytes = m_BinaryReader.ReadBytes(checked((int)byteLengthWithinStream((ulong)length, 1)));
 
-            string strASCII = Encoding.ASCII.GetString(bytes);
-
-            return strASCII;
+            return Encoding.ASCII.GetString(bytes);
         }
 
         private string readUTF8String()
@@ -524,9 +522,7 @@ namespace ZenteVel.RevitPlugin.Pvg
             int length = m_BinaryReader.ReadInt32();
             byte[] bytes = m_BinaryReader.ReadBytes(checked((int)byteLengthWithinStream((ulong)length, 1)));
 
-            string strUTF8 = Encoding.UTF8.GetString(bytes);
-
-            return strUTF8;
+            return Encoding.UTF8.GetString(bytes);
         }
 
          /// <summary>
@@ -541,9 +537,7 @@ namespace ZenteVel.RevitPlugin.Pvg
             short c = m_BinaryReader.ReadInt16();
             byte[] d = m_BinaryReader.ReadBytes(8);
 
-            Guid g = new Guid(a, b, c, d);
-
-            return g;
+            return new Guid(a, b, c, d);
         }
 
         /// <summary>
